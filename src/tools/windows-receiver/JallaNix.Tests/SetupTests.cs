@@ -2,7 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using Xunit;
 
 public sealed class SetupTests : IDisposable
@@ -39,12 +43,60 @@ public sealed class SetupTests : IDisposable
 
         Assert.Equal(1, result[0]);
         Assert.Contains("JallaNix stopped safely: The release bundle failed its compiled SHA-256 check.", (string)result[2]);
-        string logLine = Array.Find(((string)result[1]).Split('\n'), delegate(string line) { return line.StartsWith("Persistent setup log: "); });
-        string logPath = logLine.Substring("Persistent setup log: ".Length).Trim();
+        string logPath = Regex.Match((string)result[1], "Persistent setup log: (.*)").Groups[1].Value.Trim();
         string log = File.ReadAllText(logPath);
         File.Delete(logPath);
         Assert.Contains("[ERROR] The release bundle failed its compiled SHA-256 check.", log);
         Assert.Empty(Directory.GetFileSystemEntries(temporary));
+    }
+
+    [Fact]
+    public void DownloadVerifiedBundleFetchesTheExactBundleFromTheReleaseHostStandIn()
+    {
+        string served = Directory.CreateDirectory(Path.Combine(folder, "served")).FullName;
+        string zip = MakeBundle(Path.Combine(served, BundleName + ".zip"), BundleName + "/Install-VeltemexReceiver.ps1");
+        string certificate = Path.Combine(folder, "certificate.pem");
+        string key = Path.Combine(folder, "key.pem");
+        Assert.Equal(0, Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=veltemex.example -addext " +
+            "subjectAltName=DNS:veltemex.example -keyout " + Quote(key) + " -out " + Quote(certificate), null)[0]);
+        string trusted = Convert.ToBase64String(new X509Certificate2(certificate).GetRawCertData());
+        string standIn = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(standIn, "stubs", "release-server.py")))
+        {
+            standIn = Path.GetDirectoryName(standIn.TrimEnd('/'));
+        }
+        ProcessStartInfo info = new ProcessStartInfo("python3",
+            Quote(Path.Combine(standIn, "stubs", "release-server.py")) + " " + Quote(served) + " " + Quote(certificate) + " " + Quote(key));
+        info.UseShellExecute = false;
+        info.RedirectStandardOutput = true;
+        string url = "https://veltemex.example/downloads/windows/receiver/" + BundleName + ".zip";
+        string firstRoot = Directory.CreateDirectory(Path.Combine(folder, "first")).FullName;
+        string secondRoot = Directory.CreateDirectory(Path.Combine(folder, "second")).FullName;
+        using (Process server = Process.Start(info))
+        {
+            try
+            {
+                ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate presented, X509Chain chain, SslPolicyErrors errors)
+                {
+                    return presented != null && Convert.ToBase64String(presented.GetRawCertData()) == trusted;
+                };
+                Assert.NotNull(server.StandardOutput.ReadLine());
+
+                string downloaded = VeltemexSetupDownload.DownloadVerifiedBundle(url, BundleName + ".zip", Sha256(zip), firstRoot, null);
+
+                Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(downloaded));
+                Assert.Throws<CryptographicException>(delegate
+                {
+                    VeltemexSetupDownload.DownloadVerifiedBundle(url, BundleName + ".zip", new string('0', 64), secondRoot, null);
+                });
+                Assert.Empty(Directory.GetFileSystemEntries(secondRoot));
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = null;
+                server.Kill();
+            }
+        }
     }
 
     [Fact]
