@@ -7,6 +7,7 @@ using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 public sealed class SetupTests : IDisposable
@@ -200,10 +201,10 @@ public sealed class SetupTests : IDisposable
         }
         using (Process process = Process.Start(info))
         {
-            string error = process.StandardError.ReadToEndAsync().Result;
+            Task<string> error = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            return new object[] { process.ExitCode, output, error };
+            return new object[] { process.ExitCode, output, error.Result };
         }
     }
 
