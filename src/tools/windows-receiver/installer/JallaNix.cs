@@ -60,22 +60,22 @@ internal static class JallaNixProgram
                 downloadedBundle = true;
             }
             extractionRoot = VeltemexSetupArchive.CreateFreshExtractionRoot();
-            string extractedBundle = VeltemexSetupArchive.ExtractAndVerify(
+            string installerScript = VeltemexSetupArchive.ExtractAndVerify(
                 bundlePath,
                 extractionRoot,
                 "veltemex-windows-receiver-0.1.0-engineering.20260802.17",
                 "74c738c186901029bd1b522f18be2aec269b3d2fbe8396f88c4344d24a01c003",
                 log);
             string retirementScript = VeltemexSetupArchive.VerifiedBundleSibling(
-                extractedBundle,
+                installerScript,
                 "Uninstall-VeltemexReceiver.ps1");
-            string installedControlCenter = VeltemexSetupArchive.VerifiedBundleSibling(
-                extractedBundle,
+            string bundledControlCenter = VeltemexSetupArchive.VerifiedBundleSibling(
+                installerScript,
                 "VeltemexReceiverControlCenter.exe");
             log.Write("VERIFY", (downloadedBundle ? "Downloaded" : "Adjacent") + " bundle SHA-256 and safe archive structure verified.");
 
             int verificationCode = RunPowerShellScript(
-                extractedBundle,
+                installerScript,
                 " -AllowUnsignedEngineeringRelease -VerifyOnly",
                 "bundle verification",
                 log);
@@ -98,10 +98,10 @@ internal static class JallaNixProgram
             VeltemexSetupUpgrade.AssertPersistentStatePreserved(stateExisted);
             log.Write("UPGRADE", "Existing program files retired; protected ProgramData state preserved.");
 
-            exitCode = RunPowerShellScript(extractedBundle, " -AllowUnsignedEngineeringRelease", "installation", log);
+            exitCode = RunPowerShellScript(installerScript, " -AllowUnsignedEngineeringRelease", "installation", log);
             if (exitCode == 0)
             {
-                VeltemexSetupUpgrade.VerifyAndLaunchInstalledControlCenter(installedControlCenter, log);
+                VeltemexSetupUpgrade.VerifyAndLaunchInstalledControlCenter(bundledControlCenter, log);
                 log.Write("RESULT", "Veltemex receiver installation completed successfully.");
                 Console.Out.WriteLine("Veltemex receiver installation completed successfully.");
             }
