@@ -185,8 +185,7 @@ internal static class JallaNixProgram
 
     private static int RunPowerShellScript(string script, string trustedArguments, string operation, VeltemexSetupLog log)
     {
-        string systemDirectory = Environment.SystemDirectory;
-        string powerShellPath = Path.GetFullPath(Path.Combine(systemDirectory, "WindowsPowerShell\\v1.0\\powershell.exe"));
+        string powerShellPath = Path.GetFullPath(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell\\v1.0\\powershell.exe"));
         if (!System.IO.File.Exists(powerShellPath) || VeltemexSetupArchive.IsReparsePoint(powerShellPath))
         {
             throw new InvalidOperationException("The trusted system PowerShell executable is unavailable.");
