@@ -232,7 +232,6 @@ internal static class JallaNixProgram
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             process.WaitForExit();
-            process.WaitForExit();
             return process.ExitCode;
         }
     }
